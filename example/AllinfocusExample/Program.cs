@@ -70,23 +70,24 @@ namespace AllinfocusExample
             node.Execute(null, EventArgs.Empty);
 
             string[] names = { "-allinfocus.png", "-index.png" };
+            Bitmap[] bitmaps = new Bitmap[2];
             for (int o = 0; o < 2; o++)
             {
                 CFviImage image = (CFviImage)node.DataOut[o].Data;
-                image.ToBitmap().Save(output + names[o], ImageFormat.Png);
+                bitmaps[o] = image.ToBitmap();
+                bitmaps[o].Save(output + names[o], ImageFormat.Png);
                 Console.WriteLine("{0}: {1}x{2} {3} {4}ch -> {5}", node.DataOut[o].Name, image.HorzSize, image.VertSize, image.ImageType, image.Channel, output + names[o]);
             }
 
             // インデックス画像のチャネルごとに、各フレーム番号を取った画素数
             CFviImage index = (CFviImage)node.DataOut[1].Data;
-            Bitmap indexBitmap = index.ToBitmap();
             for (int c = 0; c < index.Channel; c++)
             {
                 int[] counts = new int[files.Count];
                 for (int y = 0; y < index.VertSize; y++)
                     for (int x = 0; x < index.HorzSize; x++)
                     {
-                        Color p = indexBitmap.GetPixel(x, y);
+                        Color p = bitmaps[1].GetPixel(x, y);
                         counts[new[] { p.R, p.G, p.B }[c]]++;
                     }
                 Console.WriteLine("  ch{0}: {1}", c, string.Join(" ", counts.Select((n, f) => f + ":" + n)));
