@@ -162,10 +162,10 @@ namespace AllinfocusPlugin
             // dispose.
             FHANDLE hstack = (FHANDLE)System.IntPtr.Zero;
 
-            // a_index matches the input's pixel type and channel count and becomes the first
+            // out_allinfocus matches the input's pixel type and channel count and becomes the first
             // output. out_index is always a single-channel unsigned char image, even for color
             // input.
-            CFviImage a_index = new CFviImage(imageWidth, imageHeight, imageType, imageCh, 1);
+            CFviImage out_allinfocus = new CFviImage(imageWidth, imageHeight, imageType, imageCh, 1);
             CFviImage out_index = new CFviImage(imageWidth, imageHeight, ImageType.FVI_IMAGE_TYPE_UNSIGNED_CHAR, 1, 1);
 
             int ret = 0;
@@ -195,8 +195,8 @@ namespace AllinfocusPlugin
                 }
 
                 // 全焦点画像の計算
-                ret = fvalgcli.api.fnFIE_allinfocus(hstack, a_index.GetFIERoot(), out_index.GetFIERoot(), Mode, optionalParam1, optionalParam2);
-                // A single call fills both a_index and out_index, using the mode and the
+                ret = fvalgcli.api.fnFIE_allinfocus(hstack, out_allinfocus.GetFIERoot(), out_index.GetFIERoot(), Mode, optionalParam1, optionalParam2);
+                // A single call fills both out_allinfocus and out_index, using the mode and the
                 // parameters that execute chose.
                 if (ret != FVILstd.FVI_SUCCESS)
                 {
@@ -216,7 +216,7 @@ namespace AllinfocusPlugin
 
             // The outputs are assigned only after the calls succeed. If an exception is thrown,
             // DataOut keeps its previous images.
-            DataOut[0].Data = a_index;
+            DataOut[0].Data = out_allinfocus;
             DataOut[1].Data = out_index;
         }
 
@@ -232,7 +232,7 @@ namespace AllinfocusPlugin
             FHANDLE hstack_g = (FHANDLE)System.IntPtr.Zero;
             FHANDLE hstack_b = (FHANDLE)System.IntPtr.Zero;
 
-            CFviImage a_index = new CFviImage(imageWidth, imageHeight, imageType, imageCh, 1);
+            CFviImage out_allinfocus = new CFviImage(imageWidth, imageHeight, imageType, imageCh, 1);
             // Unlike _executeSimple, the index image here has imageCh channels, so that each
             // computed channel writes its index into its own plane.
             CFviImage out_index = new CFviImage(imageWidth, imageHeight, ImageType.FVI_IMAGE_TYPE_UNSIGNED_CHAR, imageCh, 1);
@@ -270,17 +270,17 @@ namespace AllinfocusPlugin
                 }
 
                 // 全焦点画像の計算
-                ret = fvalgcli.api.fnFIE_allinfocus(hstack_r, fvalgcli.api.fnFIE_img_child_alloc_single_ch(a_index.GetFIERoot(), 0, 0, 0, imageWidth, imageHeight), fvalgcli.api.fnFIE_img_child_alloc_single_ch(out_index.GetFIERoot(), 0, 0, 0, imageWidth, imageHeight), Mode, param1, param2);
+                ret = fvalgcli.api.fnFIE_allinfocus(hstack_r, fvalgcli.api.fnFIE_img_child_alloc_single_ch(out_allinfocus.GetFIERoot(), 0, 0, 0, imageWidth, imageHeight), fvalgcli.api.fnFIE_img_child_alloc_single_ch(out_index.GetFIERoot(), 0, 0, 0, imageWidth, imageHeight), Mode, param1, param2);
                 if (ret != FVILstd.FVI_SUCCESS)
                 {
                     throw new FvException(ret, "全焦点画像の計算に失敗しました");
                 }
-                ret = fvalgcli.api.fnFIE_allinfocus(hstack_g, fvalgcli.api.fnFIE_img_child_alloc_single_ch(a_index.GetFIERoot(), 1, 0, 0, imageWidth, imageHeight), fvalgcli.api.fnFIE_img_child_alloc_single_ch(out_index.GetFIERoot(), 1, 0, 0, imageWidth, imageHeight), Mode, param1, param2);
+                ret = fvalgcli.api.fnFIE_allinfocus(hstack_g, fvalgcli.api.fnFIE_img_child_alloc_single_ch(out_allinfocus.GetFIERoot(), 1, 0, 0, imageWidth, imageHeight), fvalgcli.api.fnFIE_img_child_alloc_single_ch(out_index.GetFIERoot(), 1, 0, 0, imageWidth, imageHeight), Mode, param1, param2);
                 if (ret != FVILstd.FVI_SUCCESS)
                 {
                     throw new FvException(ret, "全焦点画像の計算に失敗しました");
                 }
-                ret = fvalgcli.api.fnFIE_allinfocus(hstack_b, fvalgcli.api.fnFIE_img_child_alloc_single_ch(a_index.GetFIERoot(), 2, 0, 0, imageWidth, imageHeight), fvalgcli.api.fnFIE_img_child_alloc_single_ch(out_index.GetFIERoot(), 2, 0, 0, imageWidth, imageHeight), Mode, param1, param2);
+                ret = fvalgcli.api.fnFIE_allinfocus(hstack_b, fvalgcli.api.fnFIE_img_child_alloc_single_ch(out_allinfocus.GetFIERoot(), 2, 0, 0, imageWidth, imageHeight), fvalgcli.api.fnFIE_img_child_alloc_single_ch(out_index.GetFIERoot(), 2, 0, 0, imageWidth, imageHeight), Mode, param1, param2);
                 if (ret != FVILstd.FVI_SUCCESS)
                 {
                     throw new FvException(ret, "全焦点画像の計算に失敗しました");
@@ -298,7 +298,7 @@ namespace AllinfocusPlugin
                 hstack_b.Dispose();
             }
 
-            DataOut[0].Data = a_index;
+            DataOut[0].Data = out_allinfocus;
             DataOut[1].Data = out_index;
         }
 
