@@ -1,6 +1,6 @@
 /*
- * Tests of the jobs in ../shared/jobs.md, through the node as the host joins it: new, Setup, a list
- * into DataIn[0].Data, Execute or Update, DataOut.
+ * Tests of what the node does, through the node as the host joins it: new, Setup, a list into
+ * DataIn[0].Data, Execute or Update, DataOut.
  */
 using System;
 using System.Collections.Generic;
